@@ -386,4 +386,24 @@ namespace SolvoTia
             return image;
         }
     }
+
+    /// <summary>
+    /// A collected body renderer with the component that holds its mesh: Skinned for a skinned
+    /// renderer, Filter for a mesh renderer.
+    /// </summary>
+    internal struct DrawItem
+    {
+        internal Renderer Renderer;
+        internal SkinnedMeshRenderer Skinned;
+        internal MeshFilter Filter;
+    }
+
+    /// <summary>
+    /// One submesh of a renderer to draw into the mask.
+    /// </summary>
+    internal struct DrawPart
+    {
+        internal Renderer Renderer;
+        internal int Sub;
+    }
 }

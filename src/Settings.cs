@@ -307,4 +307,18 @@ namespace SolvoTia
         /// </summary>
         private static int order = 1000;
     }
+
+    /// <summary>
+    /// The member names are written to the config file, so they match the names that the
+    /// descriptions in Bind list.
+    /// </summary>
+    internal enum ArrowShape { Pointer, Arrow, Chevron, Triangle }
+
+    internal enum ColorMode { Distance, PerPlayer, Single }
+
+    internal enum EdgeShape { Rectangle, Ellipse }
+
+    internal enum HighlightColorMode { Single, PerPlayer }
+
+    internal enum HighlightQuality { Low, Medium, High, Ultra }
 }

@@ -94,4 +94,17 @@ namespace SolvoTia
         /// </summary>
         private static readonly ZDOID TestId = new ZDOID(0L, 11648577u);
     }
+
+    /// <summary>
+    /// One other player for this frame. Position is the marker point above the head, Feet the
+    /// ground position; Player is null for a player known only from the server.
+    /// </summary>
+    internal struct Target
+    {
+        internal ZDOID Id;
+        internal string Name;
+        internal Vector3 Position;
+        internal Player Player;
+        internal Vector3 Feet;
+    }
 }
