@@ -182,7 +182,7 @@ namespace SolvoTia
                 }
                 arrow.Frame = frame;
                 arrow.Alpha = Fade(arrow.Alpha, 1f);
-                Place(arrow, t, view, distance, scale);
+                Place(arrow, t, camera.worldToCameraMatrix.MultiplyPoint3x4(t.Position), distance, scale);
             }
 
             // Arrows not placed this frame fade out; those whose player is gone are destroyed.
@@ -245,11 +245,12 @@ namespace SolvoTia
         /// Puts the arrow EdgeMargin inside the screen edge in the direction from the screen centre
         /// to the target, turns it that way and sets its size, colour and label.
         /// </summary>
-        private static void Place(Arrow arrow, Target t, Vector3 view, float distance, float scale)
+        private static void Place(Arrow arrow, Target t, Vector3 eye, float distance, float scale)
         {
-            // Behind the camera the projection comes out mirrored, so the direction is turned round.
-            Vector2 dir = new Vector2((view.x - 0.5f) * Screen.width, (view.y - 0.5f) * Screen.height);
-            if (view.z < 0f) dir = -dir;
+            // The target's x and y in camera space point the same way from the screen centre as its
+            // projected point, and the way mirrored when it is behind the camera; unlike the
+            // projection they stay finite beside the camera.
+            Vector2 dir = new Vector2(eye.x, eye.y);
             dir = dir.magnitude > 1e-4f ? dir / dir.magnitude : new Vector2(0f, -1f);
             // Half the screen in HUD units, less the margin.
             float halfWidth = Mathf.Max(1f, Screen.width * 0.5f / scale - Settings.EdgeMargin.Value);
