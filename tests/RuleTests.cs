@@ -155,8 +155,8 @@ namespace SolvoTia.Tests
             Host.AddBody(birte);
             Load();
             Settings.HlVisibleNearOpacity.Value = 0.2f;
-            // 4 m and 16 m are the ends of the ramp; halfway the smooth step is one half too.
-            foreach (var (distance, opacity) in new[] { (4f, 0.2f), (10f, 0.6f), (30f, 1f) })
+            // 4 m and 16 m are the ends of the ramp; a quarter of the way the smooth step gives 0.156.
+            foreach (var (distance, opacity) in new[] { (4f, 0.2f), (7f, 0.325f), (30f, 1f) })
             {
                 birte.transform.position = new Vector3(0f, 0f, distance);
                 Frames(2);
