@@ -46,11 +46,6 @@ namespace UnityEngine
             return new Vector3(clip.x / clip.w * 0.5f + 0.5f, clip.y / clip.w * 0.5f + 0.5f, -view.z);
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
-        }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -112,7 +107,7 @@ namespace UnityEngine
     {
         static readonly string[] names = { "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle" };
 
-        public static int NameToLayer(string layerName)
+        static int NameToLayer(string layerName)
         {
             int index = Array.IndexOf(names, layerName);
             return index <= 0 ? index : index + 8;
@@ -198,22 +193,13 @@ namespace UnityEngine
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
+    /// <summary>The stand-in players have a single level of detail, so a group holds no levels.</summary>
     public sealed class LODGroup : Component
     {
-        LOD[] lods = new LOD[0];
-
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
+        public LOD[] GetLODs() => new LOD[0];
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
