@@ -102,7 +102,7 @@ namespace SolvoTia
         /// One buffer collects the commands for all slots so that they run in a single
         /// ExecuteCommandBuffer call.
         /// </summary>
-        private readonly CommandBuffer cmd = new CommandBuffer { name = "SolvoTia.Highlight" };
+        private CommandBuffer cmd = new CommandBuffer { name = "SolvoTia.Highlight" };
 
         /// <summary>
         /// Ascending distance from the local player, so the nearest candidates come first.
@@ -578,8 +578,8 @@ namespace SolvoTia
         }
 
         /// <summary>
-        /// Unhooks the pre-render callback and destroys every slot, the buffer and the shared
-        /// objects. initialised is reset, so a later Draw runs setup again.
+        /// Unhooks the pre-render callback, destroys every slot and the shared objects, and swaps
+        /// the released buffer for a new one. initialised is reset, so a later Draw runs setup again.
         /// </summary>
         internal void Dispose()
         {
@@ -589,6 +589,7 @@ namespace SolvoTia
             foreach (HighlightSlot slot in slots.Values) slot.Destroy();
             slots.Clear();
             cmd.Release();
+            cmd = new CommandBuffer { name = "SolvoTia.Highlight" };
             DestroyObject(solidOn);
             DestroyObject(solidOff);
             DestroyObject(quad);

@@ -337,21 +337,28 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum CompareFunction { Always = 8 }
 
-    /// <summary>Records each command as a line of text until Clear.</summary>
+    /// <summary>Records each command as a line of text until Clear; once released it can't be used.</summary>
     public sealed class CommandBuffer
     {
         public readonly List<string> Commands = new List<string>();
+        bool released;
 
         public string name { get; set; }
 
-        public void Clear() => Commands.Clear();
-        public void Release() => Commands.Clear();
-        public void SetRenderTarget(RenderTexture rt) => Commands.Add("SetRenderTarget " + rt.name + " " + rt.width + "x" + rt.height);
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => Commands.Add("ClearRenderTarget " + backgroundColor);
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Commands.Add("SetViewProjectionMatrices");
+        public void Clear() => Usable().Clear();
+        public void Release() { Commands.Clear(); released = true; }
+        public void SetRenderTarget(RenderTexture rt) => Usable().Add("SetRenderTarget " + rt.name + " " + rt.width + "x" + rt.height);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => Usable().Add("ClearRenderTarget " + backgroundColor);
+        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Usable().Add("SetViewProjectionMatrices");
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass)
-            => Commands.Add("DrawMesh " + mesh.name + " " + material.name + " " + material.color);
+            => Usable().Add("DrawMesh " + mesh.name + " " + material.name + " " + material.color);
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass)
-            => Commands.Add("DrawRenderer " + renderer.gameObject.name + " submesh " + submeshIndex + " " + material.color);
+            => Usable().Add("DrawRenderer " + renderer.gameObject.name + " submesh " + submeshIndex + " " + material.color);
+
+        List<string> Usable()
+        {
+            if (released) throw new NullReferenceException("CommandBuffer " + name + " was released");
+            return Commands;
+        }
     }
 }

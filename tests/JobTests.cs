@@ -163,6 +163,12 @@ namespace SolvoTia.Tests
             Frames(5);
             Assert.Equal(0.14f, Shown<RawImage>("Fill")[0].color.a, 3);
             Assert.Empty(Arrows());
+
+            // After Dispose the next draw sets everything up again.
+            MarkerOverlay.Instance.Dispose();
+            Graphics.LastExecuted.Clear();
+            Frames(2);
+            Assert.Contains("DrawRenderer Rumpf submesh 0 RGBA(1.00, 1.00, 1.00, 1.00)", Graphics.LastExecuted);
         }
 
         [Fact]
