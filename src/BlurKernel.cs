@@ -3,7 +3,6 @@
  * reusing the arrays when the tap count stays the same. Each rebuild increments Version, so a
  * caller can compare it to notice new weights.
  */
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace SolvoTia

@@ -8,7 +8,6 @@
  * weights times a gain. ReleaseTargets frees only the textures, while Destroy also frees the
  * materials and the UI objects.
  */
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;

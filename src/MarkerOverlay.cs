@@ -5,7 +5,6 @@
  * Instance, which turns the postfix into a no-op. MarkerOverlay, at the end, collects the targets
  * once a frame, hands them to the body highlight and draws the edge arrows with their labels.
  */
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
