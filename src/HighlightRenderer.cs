@@ -368,7 +368,7 @@ namespace SolvoTia
                     fillC = new Color(pc.r, pc.g, pc.b, 1f);
                     glowC = fillC;
                     // Der Rand ist heller als die Fläche.
-                    Color sc = Color.Lerp(pc, Color.white, GraceSeconds);
+                    Color sc = Color.Lerp(pc, Color.white, 0.35f);
                     strokeC = new Color(sc.r, sc.g, sc.b, 1f);
                 }
 
@@ -982,7 +982,7 @@ namespace SolvoTia
                     new Vector3(0.8f * sc, proxyHeight, 0.8f * sc));
                 return true;
             }
-            float height = Mathf.Clamp(t.Position.y - t.Feet.y - GraceSeconds, 1.4f, 4f);
+            float height = Mathf.Clamp(t.Position.y - t.Feet.y - 0.35f, 1.4f, 4f);
             bounds = new Bounds(t.Feet + Vector3.up * (height * 0.5f), new Vector3(1.4f, height, 1.4f));
 
             bool any = false;
@@ -1012,8 +1012,8 @@ namespace SolvoTia
         }
 
         /// <summary>
-        /// Projects the eight box corners to screen pixels. If any corner lies at or behind the
-        /// SightInterval depth, the whole screen is used. Otherwise the rect gets 6% of its longer
+        /// Projects the eight box corners to screen pixels. If any corner lies at a depth of
+        /// 0.05 or less, the whole screen is used. Otherwise the rect gets 6% of its longer
         /// side plus the pad on every side. It is clamped to the screen and rejected below 4 px.
         /// </summary>
         private static bool ScreenRect(Camera camera, Bounds b, float pad, out Rect rect)
@@ -1037,7 +1037,7 @@ namespace SolvoTia
                 // cannot divide by zero.
                 Vector3 sp = new Vector3((clip.x / Mathf.Max(clip.w, 1e-4f) * 0.5f + 0.5f) * screenWidth,
                     (clip.y / Mathf.Max(clip.w, 1e-4f) * 0.5f + 0.5f) * screenHeight, clip.w);
-                if (sp.z <= SightInterval) { behind = true; break; }
+                if (sp.z <= 0.05f) { behind = true; break; }
                 left = Mathf.Min(left, sp.x); right = Mathf.Max(right, sp.x);
                 bottom = Mathf.Min(bottom, sp.y); top = Mathf.Max(top, sp.y);
             }
