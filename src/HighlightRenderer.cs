@@ -402,17 +402,17 @@ namespace SolvoTia
                 // Hold case: the player is loaded but has no collected parts right now, and the
                 // last box came from real parts less than GraceSeconds ago. The old box is kept,
                 // no bounds are measured, and ExecutePlanned may keep the last texture.
-                bool useMesh = c.Target.Player != null && slot.Items.Count == 0
+                bool holdBox = c.Target.Player != null && slot.Items.Count == 0
                     && slot.BoxValid && !slot.BoxProxy && now - slot.LastGood < GraceSeconds;
-                slot.UseProxy = !useMesh && slot.Items.Count == 0;
+                slot.UseProxy = !holdBox && slot.Items.Count == 0;
                 if (slot.UseProxy && humanoid == null) { slot.SetActive(false); slot.HasCenter = false; slot.BoxValid = false; continue; }
                 float proxyHeight = ProxyHeight(c.Target);
 
                 Bounds raw = default;
                 bool found = false;
-                // Bounds are measured only outside the hold case; with useMesh, found stays false
+                // Bounds are measured only outside the hold case; with holdBox, found stays false
                 // and the grace check below decides.
-                if (!useMesh) found = BoundsOf(slot, c.Target, proxyHeight, out raw);
+                if (!holdBox) found = BoundsOf(slot, c.Target, proxyHeight, out raw);
                 if (found)
                 {
                     slot.LastGood = now;
@@ -1020,7 +1020,7 @@ namespace SolvoTia
         {
             float screenWidth = Mathf.Max(1f, Screen.width);
             float screenHeight = Mathf.Max(1f, Screen.height);
-            Matrix4x4 ncvm = CleanProjection(camera) * camera.worldToCameraMatrix;
+            Matrix4x4 viewProjection = CleanProjection(camera) * camera.worldToCameraMatrix;
             Vector3 c = b.center;
             Vector3 e = b.extents;
             float left = float.MaxValue, bottom = float.MaxValue;
@@ -1032,7 +1032,7 @@ namespace SolvoTia
                     (corner & 1) == 0 ? -e.x : e.x,
                     (corner & 2) == 0 ? -e.y : e.y,
                     (corner & 4) == 0 ? -e.z : e.z);
-                Vector4 clip = ncvm * new Vector4(p.x, p.y, p.z, 1f);
+                Vector4 clip = viewProjection * new Vector4(p.x, p.y, p.z, 1f);
                 // Clip w is floored at 1e-4 before dividing so corners near the camera plane
                 // cannot divide by zero.
                 Vector3 sp = new Vector3((clip.x / Mathf.Max(clip.w, 1e-4f) * 0.5f + 0.5f) * screenWidth,
@@ -1249,8 +1249,8 @@ namespace SolvoTia
         /// </summary>
         private Matrix4x4 ToTexture(Matrix4x4 projection)
         {
-             Matrix4x4 orthographic = GL.GetGPUProjectionMatrix(projection, true);
-            return projectionFlip ? FlipY * orthographic : orthographic;
+            Matrix4x4 gpuProjection = GL.GetGPUProjectionMatrix(projection, true);
+            return projectionFlip ? FlipY * gpuProjection : gpuProjection;
         }
 
         /// <summary>
@@ -1281,11 +1281,11 @@ namespace SolvoTia
                 read = new Texture2D(8, 8, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
                 markerResult = NewTestTexture();
                 Graphics.Blit(marker, markerResult);
-                float fromMarker = Probe(markerResult, read, 1, 1);
-                float fromMarkerLower = Probe(markerResult, read, 1, 6);
-                bool markerRect = fromMarker > 0.5f && fromMarkerLower < 0.5f;
-                bool markerBup = fromMarker < 0.5f && fromMarkerLower > 0.5f;
-                if (!markerRect && !markerBup)
+                float markerBottom = Probe(markerResult, read, 1, 1);
+                float markerTop = Probe(markerResult, read, 1, 6);
+                bool markerUpright = markerBottom > 0.5f && markerTop < 0.5f;
+                bool markerFlipped = markerBottom < 0.5f && markerTop > 0.5f;
+                if (!markerUpright && !markerFlipped)
                 {
                     Plugin.Log.LogWarning("Highlight: Bildausrichtung nicht messbar (Referenz), nehme Standard.");
                     return false;
@@ -1301,18 +1301,18 @@ namespace SolvoTia
                 // rows as the marker's opaque half, and column 1 lies inside it.
                 cmd.DrawMesh(quad, Matrix4x4.Scale(new Vector3(0.5f, 0.5f, 1f)), solidOn, 0, 0);
                 Graphics.ExecuteCommandBuffer(cmd);
-                float fromPipeline = Probe(testResult, read, 1, 1);
-                float fromPipelineLower = Probe(testResult, read, 1, 6);
-                bool pipelineRect = fromPipeline > 0.5f && fromPipelineLower < 0.5f;
-                bool pipelineBup = fromPipeline < 0.5f && fromPipelineLower > 0.5f;
-                if (!pipelineRect && !pipelineBup)
+                float pipelineBottom = Probe(testResult, read, 1, 1);
+                float pipelineTop = Probe(testResult, read, 1, 6);
+                bool pipelineUpright = pipelineBottom > 0.5f && pipelineTop < 0.5f;
+                bool pipelineFlipped = pipelineBottom < 0.5f && pipelineTop > 0.5f;
+                if (!pipelineUpright && !pipelineFlipped)
                 {
                     Plugin.Log.LogWarning("Highlight: Bildausrichtung nicht messbar (Test), nehme Standard.");
                     return false;
                 }
                 // The flip is needed exactly when the drawn quad does not land where the blitted
                 // marker did.
-                bool agree = markerRect ? pipelineRect : pipelineBup;
+                bool agree = markerUpright ? pipelineUpright : pipelineFlipped;
                 return !agree;
             }
             catch (Exception ex)
