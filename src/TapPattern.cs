@@ -45,8 +45,7 @@ namespace SolvoTia
         static int TapsOnRing(float ringRadius, float spacing)
         {
             // At least 6 taps per ring; beyond that, about one tap per spacing of circumference.
-            int perimeter = Mathf.Max(6, Mathf.CeilToInt(2f * Mathf.PI * ringRadius / spacing));
-            return perimeter;
+            return Mathf.Max(6, Mathf.CeilToInt(2f * Mathf.PI * ringRadius / spacing));
         }
 
         void Build()
