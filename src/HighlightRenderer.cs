@@ -108,7 +108,7 @@ namespace SolvoTia
         /// </summary>
         private static readonly Comparison<Candidate> ByDistance = (a, b) => a.Distance.CompareTo(b.Distance);
 
-        // Die Reglerwerte werden je Bild einmal gelesen.
+        // The settings, read once per frame.
         private struct HStyle
         {
             /// <summary>
@@ -274,7 +274,7 @@ namespace SolvoTia
             // Only the nearest MaxPlayers candidates get a slot this frame; the rest fall into the
             // fade-out cleanup below.
             int shown = Mathf.Min(candidates.Count, s.MaxPlayers);
-            // Ist vom vorigen Bild noch etwas vorgezeichnet, kam Camera.onPreRender nicht an.
+            // A plan left over from the last frame means Camera.onPreRender did not arrive.
             if (planned.Count > 0)
             {
                 // When this reaches 3, immediate mode starts and every later frame draws straight
@@ -367,7 +367,7 @@ namespace SolvoTia
                     Color pc = slot.PlayerColor;
                     fillC = new Color(pc.r, pc.g, pc.b, 1f);
                     glowC = fillC;
-                    // Der Rand ist heller als die Fläche.
+                    // The outline is lighter than the fill.
                     Color sc = Color.Lerp(pc, Color.white, 0.35f);
                     strokeC = new Color(sc.r, sc.g, sc.b, 1f);
                 }
@@ -525,7 +525,7 @@ namespace SolvoTia
                 slot.SetActive(show);
             }
 
-            // Ohne Camera.onPreRender wird sofort gezeichnet.
+            // Without Camera.onPreRender the plan is drawn at once.
             if (immediateMode && planned.Count > 0) ExecutePlanned(camera);
 
             // Slots not requested this frame fade out or are removed; removal waits until after
@@ -663,7 +663,7 @@ namespace SolvoTia
             finally
             {
                 RenderTexture.active = saved;
-                // Immer freigeben, auch wenn ein Kommando nicht ausgeführt werden konnte.
+                // Always clear, even when a command could not run.
                 cmd.Clear();
                 planned.Clear();
             }
@@ -677,7 +677,7 @@ namespace SolvoTia
         /// </summary>
         private void Record(HighlightSlot slot, Matrix4x4 view, Matrix4x4 projection, Matrix4x4 quadProjection)
         {
-            // Den Umriss,
+            // The silhouette,
             cmd.SetRenderTarget(slot.Mask);
             // Only colour is cleared; depth is not used, because the solid materials neither test
             // nor write depth.
@@ -685,7 +685,7 @@ namespace SolvoTia
             cmd.SetViewProjectionMatrices(view, projection);
             DrawBody(slot, slot.PlanProxy, solidOn);
 
-            // den Rand rundherum,
+            // the outline around it,
             if (slot.PlanStroke && slot.Stroke != null && slot.StrokeMaterial != null)
             {
                 cmd.SetRenderTarget(slot.Stroke);
@@ -695,12 +695,12 @@ namespace SolvoTia
                 cmd.SetViewProjectionMatrices(Matrix4x4.identity, quadProjection);
                 DrawTaps(slot.StrokePattern, slot.Stroke, slot.StrokeMaterial);
 
-                // Die Körperform wird aus dem Rand wieder ausgestanzt.
+                // The body shape is cut back out of the outline.
                 cmd.SetViewProjectionMatrices(view, projection);
                 DrawBody(slot, slot.PlanProxy, solidOff);
             }
 
-            // und den Schimmerrand.
+            // and the glow.
             if (slot.PlanGlow && slot.Glow != null && slot.GlowTmp != null
                 && slot.GlowLevelCount > 0 && slot.UpMaterials.Length >= slot.GlowLevelCount)
                 RecordGlow(slot, view, projection, quadProjection);
@@ -744,7 +744,7 @@ namespace SolvoTia
             cmd.ClearRenderTarget(false, true, ClearColor);
             DrawKernel(slot.GlowKernel, slot.VMaterials, bottom.width, bottom.height, false);
 
-            // Stufe für Stufe hochrechnen.
+            // Upsample level by level.
             for (int i = levels - 1; i >= 1; i--)
             {
                 cmd.SetRenderTarget(slot.GlowLevels[i - 1]);
@@ -756,7 +756,7 @@ namespace SolvoTia
             cmd.ClearRenderTarget(false, true, ClearColor);
             cmd.DrawMesh(quad, Matrix4x4.identity, slot.UpMaterials[0], 0, 0);
 
-            // Die Körperform wird aus dem Schimmer ausgestanzt.
+            // The body shape is cut out of the glow.
             cmd.SetViewProjectionMatrices(view, projection);
             DrawBody(slot, slot.PlanProxy, solidOff);
         }
@@ -885,7 +885,7 @@ namespace SolvoTia
             lodScratch.Clear();
         }
 
-        /// <summary>Das Ausmaß eines Teiles aus seinem Mesh, wenn das des Renderers unbrauchbar ist.</summary>
+        /// <summary>A part's extent from its mesh, when the renderer's own bounds are unusable.</summary>
         private static bool MeshBounds(DrawItem item, out Bounds bounds)
         {
             // Fallback when the renderer's own bounds fail IsSane. The bounds start as NaN, so a
@@ -934,7 +934,7 @@ namespace SolvoTia
         /// </summary>
         private static int Hold(int wanted, int have) => (wanted <= have && wanted * 4 >= have * 3) ? have : wanted;
 
-        /// Anteil der Blickstrahlen, die vor dem Spieler auf ein Hindernis treffen.
+        /// <summary>The fraction of sight rays that hit an obstacle before reaching the player.</summary>
         private float HiddenFraction(Vector3 cameraPosition, Target target)
         {
             // One ray per sample height from the camera; the result is hits divided by all five
@@ -1080,7 +1080,7 @@ namespace SolvoTia
         private static int Round16(float value) => Mathf.Max(16, Mathf.CeilToInt(value / 16f) * 16);
 
         /// <summary>
-        /// Die Projektion ohne Jitter, wenn sie nur wenig von der aktiven abweicht.
+        /// The projection without jitter, when it differs only slightly from the active one.
         /// </summary>
         private static Matrix4x4 CleanProjection(Camera camera)
         {
@@ -1199,7 +1199,7 @@ namespace SolvoTia
             slot.Alpha = seconds > 0f ? Mathf.MoveTowards(slot.Alpha, goal, delta / seconds) : goal;
         }
 
-        // Erstmalige Erstellung
+        // One-time setup
 
         private bool EnsureInitialised()
         {
@@ -1398,7 +1398,7 @@ namespace SolvoTia
         }
 
         /// <summary>
-        /// Eine einfache Menschenform aus Ellipsoiden für Spieler ohne geladenen Körper.
+        /// A simple human figure made of ellipsoids, for players without a loaded body.
         /// </summary>
         private static Mesh NewHumanoid()
         {
