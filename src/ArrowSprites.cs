@@ -11,9 +11,9 @@ using UnityEngine;
 namespace SolvoTia
 {
     /// <summary>
-    /// The label shapes, rasterised once at a fixed 128x128 and sampled with
+    /// The arrow shapes, rasterised once at a fixed 128x128 and sampled with
     /// trilinear filtering. A fixed resolution keeps memory independent
-    /// of the saved size and of how far the label has been scaled up.
+    /// of the saved size and of how far the arrow has been scaled up.
     /// </summary>
     internal sealed class ArrowSprites
     {
@@ -65,7 +65,7 @@ namespace SolvoTia
 
             if (built)
             {
-                // A superseded sprite can still be named by an EnemyHud label's
+                // A superseded sprite can still be named by an arrow image's
                 // retained draw state until the renderer lets go of it, so it is
                 // moved aside rather than destroyed or recoloured in place.
                 Retire(Fill);
